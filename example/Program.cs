@@ -1,0 +1,67 @@
+// The host's part of a run: loads the module as the mod loader would, sets up chapters and their save
+// stats, opens the journal and the chapter panel, enters maps and steps them, and prints each job.
+using System;
+using System.Linq;
+using Celeste;
+using Microsoft.Xna.Framework;
+using Monocle;
+using QMHelper;
+
+const string set = "lanvetro/QM2/";
+var module = new QuickieModule();
+module.Load();
+
+AreaData Chapter(string sid, params int[] berries) => new AreaData {
+    SID = sid, Mode = berries.Select(n => new ModeProperties { PoemID = "poem", TotalStrawberries = n }).ToArray() };
+AreaData.Areas.AddRange(new[] { Chapter(set + "1-Intro", 5, 3, 1), Chapter(set + "2-Short", 4), Chapter("Other/1-City", 7, 2, 1) });
+foreach (AreaData area in AreaData.Areas) SaveData.Instance.Areas.Add(new AreaStats());
+AreaStats intro = SaveData.Instance.Areas[0];
+intro.Modes[0].TotalStrawberries = 5;
+intro.Modes[1].TotalStrawberries = 2;
+SaveData.Instance.Areas[2].Modes[1].Completed = true;
+
+AreaData.Load();
+Console.WriteLine("C-side poems: " + string.Join(", ", AreaData.Areas.Select(a => a.SID + "=" + a.Mode.Last().PoemID)));
+
+void Journal(string when) => Console.WriteLine($"Journal ({when}): " + string.Join("  ", new OuiJournalProgress(new OuiJournal()).Rows));
+Journal("B-side open");
+intro.Modes[1].Completed = true;
+Journal("B-side done");
+intro.Modes[2].Completed = true;
+Journal("C-side done");
+
+var panel = new OuiChapterPanel();
+foreach (var key in new[] { new AreaKey(set + "1-Intro", AreaMode.BSide), new AreaKey(set + "1-Intro", AreaMode.CSide), new AreaKey("Other/1-City", AreaMode.BSide) }) {
+    panel.Start(key);
+    var counter = (StrawberriesCounter)panel.@get("strawberries");
+    Console.WriteLine($"Panel {key.SID} {key.Mode}: visible={counter.Visible} outOf={counter.OutOf} showOutOf={counter.ShowOutOf} golden={counter.Golden}");
+}
+
+Level Enter(string sid, AreaMode mode = AreaMode.Normal, string room = "a") {
+    var session = new Session(new AreaKey(sid, mode), room);
+    Engine.Scene = new LevelLoader(session);
+    var level = new Level(session);
+    Engine.Scene = level;
+    return level;
+}
+foreach (string sid in new[] { set + "1-Intro", "Other/1-City" }) {
+    foreach (var core in new[] { Level.CoreModes.Hot, Level.CoreModes.Cold }) {
+        Level level = Enter(sid);
+        level.CoreMode = core;
+        var player = new Player(Vector2.Zero) { Speed = new Vector2(100f, 0f) };
+        level.Add(player);
+        player.NormalUpdate();
+        Console.WriteLine($"Ground update in {sid}, core mode {core}: speed 100 -> {player.Speed.X}");
+    }
+    foreach (var mode in new[] { AreaMode.BSide, AreaMode.Normal }) {
+        Level level = Enter(sid, mode);
+        var player = new Player(Vector2.Zero, Player.IntroTypes.Jump);
+        level.Add(player);
+        for (int i = 0; i < 20; i++) level.Update();
+        Console.WriteLine($"Intro jump in {sid} {mode}: fall speed after 20 frames {player.Speed.Y}");
+    }
+    Console.WriteLine($"Spike row in {sid} (animation:frame): " + string.Join(" ", new Spikes(Vector2.Zero, 6).Components.Cast<Sprite>().Select(s => s.CurrentAnimationID + ":" + s.CurrentAnimationFrame)));
+}
+
+module.Unload();
+Console.WriteLine("Unloaded.");
