@@ -63,5 +63,41 @@ foreach (string sid in new[] { set + "1-Intro", "Other/1-City" }) {
     Console.WriteLine($"Spike row in {sid} (animation:frame): " + string.Join(" ", new Spikes(Vector2.Zero, 6).Components.Cast<Sprite>().Select(s => s.CurrentAnimationID + ":" + s.CurrentAnimationFrame)));
 }
 
+Level temple = Enter(set + "3-Temple", AreaMode.Normal, "2a");
+var torches = new[] { new Torch(new Vector2(2560f, 176f)), new Torch(new Vector2(2700f, 200f)), new Torch(new Vector2(2000f, 176f)) };
+foreach (Torch torch in torches) temple.Add(torch);
+var berry = new Strawberry(new Vector2(2600f, 160f));
+temple.Add(berry);
+temple.LoadLevel(Player.IntroTypes.None, true);
+var hero = new Player(new Vector2(1800f, 100f));
+temple.Add(hero);
+TorchManager manager = TorchManager.instance;
+string Name(Color c) => c == Color.Blue ? "blue" : c == Color.Pink ? "pink" : "yellow";
+Console.WriteLine($"Torch puzzle in 3-Temple 2a: tracks {manager.torches.Count} of {torches.Length} torches, phase {Name(manager.Color)}");
+while (!temple.InCutscene) {
+    foreach (Torch torch in manager.torches) {
+        hero.Position = torch.Position;
+        temple.Update();
+    }
+    manager.DebugRender(temple.Camera);
+    Console.WriteLine($"  lit {manager.torches.Count} torches with {string.Join(", ", manager.torches.Select(t => ((Sprite)t.@get("sprite")).CurrentAnimationID))}; DebugRender colour now {Name(Draw.LastHollowRect.Item2)}");
+}
+for (int i = 0; i < 60; i++) temple.Update();
+Console.WriteLine($"  after the cutscene: berry waiting on seeds={berry.WaitingOnSeeds}, in cutscene={temple.InCutscene}, rumbles={Input.Rumbles}");
+
+Level shop = Enter(set + "4-Shop");
+foreach (float x in new[] { 100f, 320f }) shop.Add(new Decal("decals/lanvetro/QM2/dicey", new Vector2(x, 50f)));
+var coin = new Decal("decals/lanvetro/QM2/coin", new Vector2(400f, 50f));
+shop.Add(coin);
+shop.Add(new Player(new Vector2(400f, 58f)));
+shop.Update();
+Console.WriteLine($"Decals: solids at {string.Join(", ", shop.Entities.FindAll<Solid>().Select(s => s.Position))}; coin removed={coin.Scene == null}, sound={Audio.Played.Last()}");
+
+foreach (string sid in new[] { set + "6-Clock", set + "1-Intro" }) {
+    Level level = Enter(sid);
+    for (int i = 0; i < 60; i++) level.Update();
+    Console.WriteLine($"Timer in {sid} after 60 frames: {TimeSpan.FromTicks(level.Session.Time).TotalSeconds:0.00} s");
+}
+
 module.Unload();
 Console.WriteLine("Unloaded.");

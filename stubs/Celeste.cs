@@ -29,7 +29,6 @@ namespace Celeste {
         public string SID;
         public ModeProperties[] Mode;
         public bool Interlude_Safe;
-        /// <summary>The host fills Areas with the chapters' data; loading only runs the hooks around it.</summary>
         public static void Load() => On.Celeste.AreaData.Chain(() => { })();
         public static AreaData Get(AreaKey area) => Areas.Find(data => data.SID == area.SID);
     }
@@ -44,7 +43,6 @@ namespace Celeste {
         public int TotalStrawberries => Modes.Sum(mode => mode.TotalStrawberries);
     }
 
-    /// <summary>The save file: one AreaStats a chapter, in the order of AreaData.Areas.</summary>
     public class SaveData {
         public static SaveData Instance = new SaveData();
         public List<AreaStats> Areas = new List<AreaStats>();
@@ -57,7 +55,6 @@ namespace Celeste {
         public Session(AreaKey area, string level = null) => (Area, Level) = (area, level);
     }
 
-    /// <summary>Loading is the host's part: the loader only keeps its session.</summary>
     public class LevelLoader : Scene {
         private Session session;
         public LevelLoader(Session session, Vector2? startPosition = null) =>
@@ -72,7 +69,6 @@ namespace Celeste {
         public ParticleSystem ParticlesFG = new ParticleSystem();
         public bool InCutscene;
         public Level(Session session) => Session = session;
-        /// <summary>The room's entities are placed by the host; the hooks run around this.</summary>
         public void LoadLevel(Player.IntroTypes playerIntro, bool isFromLoader = false) =>
             On.Celeste.Level.Chain((self, intro, fromLoader) => { })(this, playerIntro, isFromLoader);
         public void UpdateTime() =>
@@ -92,13 +88,11 @@ namespace Celeste {
             Collider = new Hitbox(8f, 11f, -4f, -11f);
             if (intro == IntroTypes.Jump) Add(new Coroutine(IntroJumpCoroutine()));
         }
-        /// <summary>Ground friction: the plain core mode slows the player, the ice path keeps it sliding.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void NormalUpdate() {
             if (SceneAs<Level>().CoreMode == Level.CoreModes.Hot) Speed.X *= 0.5f;
             else Speed.X *= 0.95f;
         }
-        /// <summary>Falls a step each frame, but for the tenth, until the player lands.</summary>
         private IEnumerator IntroJumpCoroutine() {
             for (int frame = 0; ; frame++) {
                 if (onGround) yield break;
@@ -124,7 +118,6 @@ namespace Celeste {
 
     public class OuiJournal { }
 
-    /// <summary>The journal's progress page: one "collected/total" row a chapter.</summary>
     public class OuiJournalProgress {
         public List<string> Rows = new List<string>();
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -147,7 +140,6 @@ namespace Celeste {
         public AreaStats DisplayedStats;
         public AreaData Data;
         private StrawberriesCounter strawberries = new StrawberriesCounter();
-        /// <summary>Opens the panel on a chapter's side.</summary>
         public void Start(AreaKey area) {
             Area = area;
             Data = AreaData.Get(area);

@@ -29,7 +29,6 @@ namespace Celeste {
         public float Alpha = 0.5f;
     }
 
-    /// <summary>Calls its action when a colliding player overlaps its box (or its entity's).</summary>
     public class PlayerCollider : Component {
         private readonly Action<Player> onCollide;
         private readonly Hitbox collider;
@@ -42,7 +41,6 @@ namespace Celeste {
 
     public class Holdable : Component { }
 
-    /// <summary>Calls its action when the entity of a Holdable overlaps its box.</summary>
     public class HoldableCollider : Component {
         private readonly Action<Holdable> onCollide;
         private readonly Hitbox collider;
@@ -91,7 +89,6 @@ namespace Celeste {
         })(this, player);
     }
 
-    /// <summary>The game's seed cutscene: a cutscene entity that begins once it is added.</summary>
     public class CSGEN_StrawberrySeeds : Entity {
         private Strawberry strawberry;
         private Vector2 cameraStart;

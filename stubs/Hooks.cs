@@ -17,71 +17,58 @@ namespace Celeste.Mod {
 
     public static class Extensions {
         public static string GetSID(this C.AreaData self) => self.SID;
-        /// <summary>A dialog key: every character that is not a letter or digit becomes '_'.</summary>
         public static string DialogKeyify(this string self) => new string(self.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
     }
 }
 
 namespace On.Celeste {
     internal static class Hooks {
-        internal static Delegate[] List(Delegate hooks) => hooks?.GetInvocationList() ?? Array.Empty<Delegate>();
+        internal static T Chain<T>(Delegate hooks, T o) where T : Delegate {
+            foreach (Delegate h in hooks?.GetInvocationList() ?? Array.Empty<Delegate>()) {
+                T n = o;
+                o = MonoMod.Utils.Extensions.Delegate<T>(args => h.DynamicInvoke(args.Prepend(n).ToArray()));
+            }
+            return o;
+        }
     }
 
     public static class AreaData {
         public delegate void orig_Load();
         public delegate void hook_Load(orig_Load orig);
         public static event hook_Load Load;
-        internal static orig_Load Chain(orig_Load o) {
-            foreach (hook_Load h in Hooks.List(Load)) { var n = o; o = () => h(n); }
-            return o;
-        }
+        internal static orig_Load Chain(orig_Load o) => Hooks.Chain(Load, o);
     }
 
     public static class LevelLoader {
         public delegate void orig_ctor(C.LevelLoader self, C.Session session, Vector2? startPosition);
         public delegate void hook_ctor(orig_ctor orig, C.LevelLoader self, C.Session session, Vector2? startPosition);
         public static event hook_ctor ctor;
-        internal static orig_ctor Chain(orig_ctor o) {
-            foreach (hook_ctor h in Hooks.List(ctor)) { var n = o; o = (s, a, b) => h(n, s, a, b); }
-            return o;
-        }
+        internal static orig_ctor Chain(orig_ctor o) => Hooks.Chain(ctor, o);
     }
 
     public static class Level {
         public delegate void orig_LoadLevel(C.Level self, C.Player.IntroTypes playerIntro, bool isFromLoader);
         public delegate void hook_LoadLevel(orig_LoadLevel orig, C.Level self, C.Player.IntroTypes playerIntro, bool isFromLoader);
         public static event hook_LoadLevel LoadLevel;
-        internal static orig_LoadLevel Chain(orig_LoadLevel o) {
-            foreach (hook_LoadLevel h in Hooks.List(LoadLevel)) { var n = o; o = (s, a, b) => h(n, s, a, b); }
-            return o;
-        }
+        internal static orig_LoadLevel Chain(orig_LoadLevel o) => Hooks.Chain(LoadLevel, o);
         public delegate void orig_UpdateTime(C.Level self);
         public delegate void hook_UpdateTime(orig_UpdateTime orig, C.Level self);
         public static event hook_UpdateTime UpdateTime;
-        internal static orig_UpdateTime Chain(orig_UpdateTime o) {
-            foreach (hook_UpdateTime h in Hooks.List(UpdateTime)) { var n = o; o = s => h(n, s); }
-            return o;
-        }
+        internal static orig_UpdateTime Chain(orig_UpdateTime o) => Hooks.Chain(UpdateTime, o);
     }
 
     public static class Torch {
         public delegate void orig_OnPlayer(C.Torch self, C.Player player);
         public delegate void hook_OnPlayer(orig_OnPlayer orig, C.Torch self, C.Player player);
         public static event hook_OnPlayer OnPlayer;
-        internal static orig_OnPlayer Chain(orig_OnPlayer o) {
-            foreach (hook_OnPlayer h in Hooks.List(OnPlayer)) { var n = o; o = (s, a) => h(n, s, a); }
-            return o;
-        }
+        internal static orig_OnPlayer Chain(orig_OnPlayer o) => Hooks.Chain(OnPlayer, o);
     }
 
     public static class Decal {
         public delegate void orig_Added(C.Decal self, Monocle.Scene scene);
         public delegate void hook_Added(orig_Added orig, C.Decal self, Monocle.Scene scene);
         public static event hook_Added Added;
-        internal static orig_Added Chain(orig_Added o) {
-            foreach (hook_Added h in Hooks.List(Added)) { var n = o; o = (s, a) => h(n, s, a); }
-            return o;
-        }
+        internal static orig_Added Chain(orig_Added o) => Hooks.Chain(Added, o);
     }
 }
 

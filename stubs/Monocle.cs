@@ -65,18 +65,13 @@ namespace Monocle {
         }
     }
 
-    /// <summary>Runs an iterator one step a frame; a yielded float waits that many seconds.</summary>
     public class Coroutine : Component {
         private readonly IEnumerator routine;
         private float wait;
-        public bool Finished;
         public Coroutine(IEnumerator routine) => this.routine = routine;
         public override void Update() {
             if ((wait -= Engine.DeltaTime) > 0f) return;
-            if (!routine.MoveNext()) {
-                Finished = true;
-                RemoveSelf();
-            }
+            if (!routine.MoveNext()) RemoveSelf();
             else if (routine.Current is float seconds) wait = seconds;
         }
     }
@@ -84,15 +79,15 @@ namespace Monocle {
     public class Tween : Component {
         public enum TweenMode { Oneshot }
         public Action<Tween> OnUpdate;
-        public float Eased, Duration, TimeLeft;
+        public float Eased, Percent;
         private Ease.Easer easer;
-        public static Tween Create(TweenMode mode, Ease.Easer easer, float duration, bool start) =>
-            new Tween { easer = easer, Duration = duration, TimeLeft = duration };
+        private float duration;
+        public static Tween Create(TweenMode mode, Ease.Easer easer, float duration, bool start) => new Tween { easer = easer, duration = duration };
         public override void Update() {
-            TimeLeft = Math.Max(0f, TimeLeft - Engine.DeltaTime);
-            Eased = easer(1f - TimeLeft / Duration);
+            Percent = Math.Min(1f, Percent + Engine.DeltaTime / duration);
+            Eased = easer(Percent);
             OnUpdate?.Invoke(this);
-            if (TimeLeft == 0f) RemoveSelf();
+            if (Percent == 1f) RemoveSelf();
         }
     }
 
@@ -101,7 +96,6 @@ namespace Monocle {
         public static readonly Easer BackOut = t => 1f + 2.70158f * MathF.Pow(t - 1f, 3f) + 1.70158f * MathF.Pow(t - 1f, 2f);
     }
 
-    /// <summary>A box relative to its entity's position.</summary>
     public class Hitbox {
         public float Width, Height, X, Y;
         public Hitbox(float width, float height, float x = 0f, float y = 0f) => (Width, Height, X, Y) = (width, height, x, y);
@@ -114,7 +108,6 @@ namespace Monocle {
         public Vector2 Position;
     }
 
-    /// <summary>Renderer stand-in: records the last rectangle asked for.</summary>
     public static class Draw {
         public static (Rectangle, Color) LastHollowRect;
         public static void HollowRect(Rectangle rect, Color color) => LastHollowRect = (rect, color);
@@ -133,7 +126,6 @@ namespace Monocle {
 
     public class ParticleType { }
 
-    /// <summary>Renderer stand-in: emits nothing.</summary>
     public class ParticleSystem {
         public void Emit(ParticleType type, int amount, Vector2 position, Vector2 positionRange) { }
     }
