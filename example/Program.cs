@@ -11,10 +11,10 @@ const string set = "lanvetro/QM2/";
 var module = new QuickieModule();
 module.Load();
 
-AreaData Chapter(string sid, params int[] berries) => new AreaData {
-    SID = sid, Mode = berries.Select(n => new ModeProperties { PoemID = "poem", TotalStrawberries = n }).ToArray() };
-AreaData.Areas.AddRange(new[] { Chapter(set + "1-Intro", 5, 3, 1), Chapter(set + "2-Short", 4), Chapter("Other/1-City", 7, 2, 1) });
-foreach (AreaData area in AreaData.Areas) SaveData.Instance.Areas.Add(new AreaStats());
+foreach (var (sid, berries) in new[] { (set + "1-Intro", new[] { 5, 3, 1 }), (set + "2-Short", new[] { 4 }), ("Other/1-City", new[] { 7, 2, 1 }) }) {
+    AreaData.Areas.Add(new AreaData { SID = sid, Mode = berries.Select(n => new ModeProperties { PoemID = "poem", TotalStrawberries = n }).ToArray() });
+    SaveData.Instance.Areas.Add(new AreaStats());
+}
 AreaStats intro = SaveData.Instance.Areas[0];
 intro.Modes[0].TotalStrawberries = 5;
 intro.Modes[1].TotalStrawberries = 2;
@@ -40,9 +40,7 @@ foreach (var key in new[] { new AreaKey(set + "1-Intro", AreaMode.BSide), new Ar
 Level Enter(string sid, AreaMode mode = AreaMode.Normal, string room = "a") {
     var session = new Session(new AreaKey(sid, mode), room);
     Engine.Scene = new LevelLoader(session);
-    var level = new Level(session);
-    Engine.Scene = level;
-    return level;
+    return (Level)(Engine.Scene = new Level(session));
 }
 foreach (string sid in new[] { set + "1-Intro", "Other/1-City" }) {
     foreach (var core in new[] { Level.CoreModes.Hot, Level.CoreModes.Cold }) {
@@ -60,20 +58,19 @@ foreach (string sid in new[] { set + "1-Intro", "Other/1-City" }) {
         for (int i = 0; i < 20; i++) level.Update();
         Console.WriteLine($"Intro jump in {sid} {mode}: fall speed after 20 frames {player.Speed.Y}");
     }
-    Console.WriteLine($"Spike row in {sid} (animation:frame): " + string.Join(" ", new Spikes(Vector2.Zero, 6).Components.Cast<Sprite>().Select(s => s.CurrentAnimationID + ":" + s.CurrentAnimationFrame)));
+    Console.WriteLine($"Spike row in {sid} (animation:frame): " + string.Join(" ", new Spikes(6).Components.Cast<Sprite>().Select(s => s.CurrentAnimationID + ":" + s.CurrentAnimationFrame)));
 }
 
 Level temple = Enter(set + "3-Temple", AreaMode.Normal, "2a");
-var torches = new[] { new Torch(new Vector2(2560f, 176f)), new Torch(new Vector2(2700f, 200f)), new Torch(new Vector2(2000f, 176f)) };
-foreach (Torch torch in torches) temple.Add(torch);
-var berry = new Strawberry(new Vector2(2600f, 160f));
+foreach (float x in new[] { 2560f, 2700f, 2000f }) temple.Add(new Torch(new Vector2(x, 176f)));
+var berry = new Strawberry();
 temple.Add(berry);
 temple.LoadLevel(Player.IntroTypes.None, true);
-var hero = new Player(new Vector2(1800f, 100f));
+var hero = new Player(Vector2.Zero);
 temple.Add(hero);
 TorchManager manager = TorchManager.instance;
 string Name(Color c) => c == Color.Blue ? "blue" : c == Color.Pink ? "pink" : "yellow";
-Console.WriteLine($"Torch puzzle in 3-Temple 2a: tracks {manager.torches.Count} of {torches.Length} torches, phase {Name(manager.Color)}");
+Console.WriteLine($"Torch puzzle in 3-Temple 2a: tracks {manager.torches.Count} of 3 torches, phase {Name(manager.Color)}");
 while (!temple.InCutscene) {
     foreach (Torch torch in manager.torches) {
         hero.Position = torch.Position;
@@ -89,7 +86,7 @@ Level shop = Enter(set + "4-Shop");
 foreach (float x in new[] { 100f, 320f }) shop.Add(new Decal("decals/lanvetro/QM2/dicey", new Vector2(x, 50f)));
 var coin = new Decal("decals/lanvetro/QM2/coin", new Vector2(400f, 50f));
 shop.Add(coin);
-shop.Add(new Player(new Vector2(400f, 58f)));
+shop.Add(new Player(coin.Position));
 shop.Update();
 Console.WriteLine($"Decals: solids at {string.Join(", ", shop.Entities.FindAll<Solid>().Select(s => s.Position))}; coin removed={coin.Scene == null}, sound={Audio.Played.Last()}");
 

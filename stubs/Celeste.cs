@@ -104,7 +104,7 @@ namespace Celeste {
 
     public class Spikes : Entity {
         private static readonly Random random = new Random();
-        public Spikes(Vector2 position, int tentacles) : base(position) {
+        public Spikes(int tentacles) {
             for (int i = 0; i < tentacles; i++) AddTentacle(i);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]

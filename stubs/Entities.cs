@@ -63,7 +63,6 @@ namespace Celeste {
 
     public class Strawberry : Entity {
         public bool WaitingOnSeeds = true;
-        public Strawberry(Vector2 position) : base(position) { }
         public void CollectedSeeds() => WaitingOnSeeds = false;
     }
 

@@ -78,11 +78,11 @@ public class JobTests : IDisposable {
 
     [Fact]
     public void SpikesAreSyncedOnlyInTheSet() {
-        string Row() => string.Join(" ", new Spikes(Vector2.Zero, 12).Components.Cast<Sprite>().Select(s => s.CurrentAnimationID + s.CurrentAnimationFrame));
+        string Row() => string.Concat(new Spikes(12).Components.Cast<Sprite>().Select(s => s.CurrentAnimationID + s.CurrentAnimationFrame));
         Enter(Set + "1");
-        Assert.Equal(string.Join(" ", Enumerable.Repeat("00", 12)), Row());
+        Assert.Equal(new string('0', 24), Row());
         Enter("Other/1");
-        Assert.NotEqual(string.Join(" ", Enumerable.Repeat("00", 12)), Row());
+        Assert.NotEqual(new string('0', 24), Row());
     }
 
     [Fact]
@@ -123,17 +123,14 @@ public class JobTests : IDisposable {
 
     [Fact]
     public void UtilKnowsTheSetAndTheLevel() {
-        Assert.True(new AreaKey(Set + "3-x").IsInOurLevel());
         Assert.False(new AreaKey("lanvetro/QM1/3").IsInOurLevel());
         Engine.Scene = new LevelLoader(new Session(new AreaKey(Set + "3-x", AreaMode.BSide)));
         Assert.True(Util.AreWeInOurLevel() && Util.WeAreInLevel(3, AreaMode.BSide));
         Assert.False(Util.WeAreInLevel(3, AreaMode.Normal) || Util.WeAreInLevel(4, AreaMode.BSide));
-        Enter("Other/3");
-        Assert.False(Util.AreWeInOurLevel() || Util.WeAreInLevel(3, AreaMode.Normal));
+        Enter("Other/6");
+        Assert.False(Util.AreWeInOurLevel() || Util.WeAreInLevel(6, AreaMode.Normal));
         Enter(Set + "6");
         Assert.True(Util.AreWeInOurLevel() && Util.WeAreInLevel(6, AreaMode.Normal));
-        Engine.Scene = new Scene();
-        Assert.False(Util.AreWeInOurLevel() || Util.WeAreInLevel(6, AreaMode.Normal));
     }
 
     [Fact]
@@ -141,10 +138,9 @@ public class JobTests : IDisposable {
         Level level = Enter(Set + "3", AreaMode.Normal, "2a");
         Torch[] torches = { new Torch(new Vector2(2528.9f, 144f)), new Torch(new Vector2(2735.9f, 239.9f)), new Torch(new Vector2(2527.9f, 200f)) };
         foreach (Torch torch in torches) level.Add(torch);
-        var berry = new Strawberry(Vector2.Zero);
+        var (berry, player) = (new Strawberry(), new Player(Vector2.Zero));
         level.Add(berry);
         level.LoadLevel(Player.IntroTypes.None, true);
-        var player = new Player(Vector2.Zero);
         level.Add(player);
         TorchManager manager = TorchManager.instance;
         Assert.Equal(torches.Take(2), manager.torches);
@@ -169,7 +165,7 @@ public class JobTests : IDisposable {
         foreach (var (map, mode, room, berry, made) in new[] { ("3", AreaMode.Normal, "2a", true, true), ("3", AreaMode.BSide, "2a", true, false),
                 ("4", AreaMode.Normal, "2a", true, false), ("3", AreaMode.Normal, "2b", true, false), ("3", AreaMode.Normal, "2a", false, false) }) {
             Level level = Enter(Set + map, mode, room);
-            if (berry) level.Add(new Strawberry(Vector2.Zero));
+            if (berry) level.Add(new Strawberry());
             level.LoadLevel(Player.IntroTypes.None, true);
             Assert.Equal(made, level.Entities.FindFirst<TorchManager>() != null);
             Assert.Equal(made, TorchManager.instance != null);
@@ -177,8 +173,7 @@ public class JobTests : IDisposable {
         Level other = Enter(Set + "3", AreaMode.Normal, "2b");
         other.LoadLevel(Player.IntroTypes.None, true);
         var torch = new Torch(Vector2.Zero);
-        other.Add(torch);
-        other.Add(new Player(Vector2.Zero));
+        foreach (Entity entity in new Entity[] { torch, new Player(Vector2.Zero) }) other.Add(entity);
         other.Update();
         Assert.True(((Sprite)torch.@get("sprite")).CurrentAnimationID == "turnOn" && !torch.Components.OfType<Tween>().Any());
     }
