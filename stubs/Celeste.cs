@@ -1,7 +1,6 @@
 // Stand-in for the game (namespace Celeste): plain classes with only the members that QMHelper calls.
 // Methods that the loader's hook classes hook run their hook chains around their own bodies; the
-// bodies that QMHelper rewrites keep the IL shapes that its manipulators look for. Audio, rumble and
-// rendering only record what they were asked.
+// bodies that QMHelper rewrites keep the IL shapes that its manipulators look for.
 using System;
 using System.Collections;
 using System.Collections.Generic;
