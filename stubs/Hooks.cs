@@ -2,6 +2,7 @@
 // holds hooks of the form hook_X(orig_X orig, self, args); the game's method runs them as a chain
 // around its own body, the last one added outermost. An IL. event rewrites the method's IL.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
@@ -23,12 +24,16 @@ namespace Celeste.Mod {
 
 namespace On.Celeste {
     internal static class Hooks {
-        internal static T Chain<T>(Delegate hooks, T o) where T : Delegate {
+        // Built once per set of hooks: UpdateTime runs every frame.
+        private static readonly Dictionary<(Delegate, Delegate), Delegate> chains = new Dictionary<(Delegate, Delegate), Delegate>();
+        internal static T Chain<T>(Delegate hooks, T body) where T : Delegate {
+            if (chains.TryGetValue((hooks, body), out Delegate chain)) return (T)chain;
+            T o = body;
             foreach (Delegate h in hooks?.GetInvocationList() ?? Array.Empty<Delegate>()) {
                 T n = o;
                 o = MonoMod.Utils.Extensions.Delegate<T>(args => h.DynamicInvoke(args.Prepend(n).ToArray()));
             }
-            return o;
+            return (T)(chains[(hooks, body)] = o);
         }
     }
 
