@@ -101,10 +101,12 @@ namespace QMHelper {
             var cursor = new ILCursor(il);
             cursor.GotoNext(i => i.MatchCallOrCallvirt(typeof(Level).GetMethod("get_CoreMode")));
             ILLabel trueflag = null;
-            // After the CoreMode comparison, an unconditional branch to its true target is added,
-            // so the ice path is taken whatever the core mode.
-            cursor.GotoNext(MoveType.After, i => i.MatchBneUn(out trueflag));
-            cursor.Emit(OpCodes.Br, trueflag.Target);
+            // The CoreMode comparison's branch to its not-cold target is replaced by popping both
+            // operands, so the ice path is taken whatever the core mode.
+            cursor.GotoNext(i => i.MatchBneUn(out trueflag));
+            cursor.RemoveRange(1);
+            cursor.Emit(OpCodes.Pop);
+            cursor.Emit(OpCodes.Pop);
         }
 
         // Make Space Jump more Slow

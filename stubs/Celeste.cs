@@ -89,8 +89,8 @@ namespace Celeste {
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void NormalUpdate() {
-            if (SceneAs<Level>().CoreMode == Level.CoreModes.Hot) Speed.X *= 0.5f;
-            else Speed.X *= 0.95f;
+            if (SceneAs<Level>().CoreMode == Level.CoreModes.Cold) Speed.X *= 0.95f;
+            else Speed.X *= 0.5f;
         }
         private IEnumerator IntroJumpCoroutine() {
             for (int frame = 0; ; frame++) {
