@@ -97,13 +97,12 @@ namespace QMHelper {
 
         /// PHYSICS
         // Make all levels into Ice Arena
-        private void ModIcePhysics(MonoMod.Cil.ILContext il) {
+        private void ModIcePhysics(ILContext il) {
             var cursor = new ILCursor(il);
             cursor.GotoNext(i => i.MatchCallOrCallvirt(typeof(Level).GetMethod("get_CoreMode")));
-            ILLabel trueflag = null;
             // The CoreMode comparison's branch to its not-cold target is replaced by popping both
             // operands, so the ice path is taken whatever the core mode.
-            cursor.GotoNext(i => i.MatchBneUn(out trueflag));
+            cursor.GotoNext(i => i.MatchBneUn(out _));
             cursor.RemoveRange(1);
             cursor.Emit(OpCodes.Pop);
             cursor.Emit(OpCodes.Pop);
