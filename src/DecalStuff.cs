@@ -21,12 +21,12 @@ namespace QMHelper {
                 scene.Add(solid);
             }
             else if (self.Name.StartsWith("decals/lanvetro/QM2/coin")) {
-                Action<Player> behaviour = delegate (Player player) {
+                Action<Player> onPlayer = delegate (Player player) {
                     self.Visible = false;
                     Audio.Play("event:/lanvetro/smw_coin", self.Position);
                     self.RemoveSelf();
                 };
-                Action<Holdable> behaviour2 = delegate (Holdable holdable) {
+                Action<Holdable> onHoldable = delegate (Holdable holdable) {
                     self.Visible = false;
                     Audio.Play("event:/lanvetro/smw_coin", self.Position);
                     self.RemoveSelf();
@@ -34,8 +34,8 @@ namespace QMHelper {
                 // Both colliders share one 16 by 16 box centred on the decal, so either the player
                 // or a carried item collects the coin.
                 Hitbox hitbox = new Hitbox(16f, 16f, -8f, -8f);
-                self.Add(new PlayerCollider(behaviour, hitbox));
-                self.Add(new HoldableCollider(behaviour2, hitbox));
+                self.Add(new PlayerCollider(onPlayer, hitbox));
+                self.Add(new HoldableCollider(onHoldable, hitbox));
             }
         }
     }

@@ -192,12 +192,12 @@ namespace QMHelper {
             if (Util.IsInOurLevel(self.Area)) {
                 // The current mode indexes DisplayedStats and Mode, so counts shown match the side
                 // that is selected.
-                int num = (int)self.Area.Mode;
-                AreaModeStats displayedStats = self.DisplayedStats.Modes[num];
+                int mode = (int)self.Area.Mode;
+                AreaModeStats displayedStats = self.DisplayedStats.Modes[mode];
                 StrawberriesCounter strawberries = (StrawberriesCounter)self.@get("strawberries");
-                strawberries.Visible = (displayedStats.TotalStrawberries > 0 || (displayedStats.Completed && AreaData.Get(self.Area).Mode[num].TotalStrawberries > 0)) && !AreaData.Get(self.Area).Interlude_Safe;
+                strawberries.Visible = (displayedStats.TotalStrawberries > 0 || (displayedStats.Completed && AreaData.Get(self.Area).Mode[mode].TotalStrawberries > 0)) && !AreaData.Get(self.Area).Interlude_Safe;
                 // OutOf is set from this side only, and Golden is forced off.
-                strawberries.OutOf = self.Data.Mode[num].TotalStrawberries;
+                strawberries.OutOf = self.Data.Mode[mode].TotalStrawberries;
                 strawberries.ShowOutOf = displayedStats.Completed;
                 strawberries.Golden = false;
             }
