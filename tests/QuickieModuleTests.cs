@@ -9,10 +9,10 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Each test loads the module as the loader does; the hooks and the game's statics are shared.
-public class JobTests : IDisposable {
+public class QuickieModuleTests : IDisposable {
     const string Set = "lanvetro/QM2/";
     readonly QuickieModule module = new QuickieModule();
-    public JobTests() {
+    public QuickieModuleTests() {
         AreaData.Areas.Clear();
         SaveData.Instance.Areas.Clear();
         module.Load();
